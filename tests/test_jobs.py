@@ -99,12 +99,21 @@ class Session:
         return wait(lambda: self.lines.count("# connected") > self.lines.count("# closed"), timeout)
 
     def capture(self):
-        """Match on with the emulator in front; true once the cursor is parked."""
+        """Links, then starts a match with the emulator in front and the cursor elsewhere."""
+        assert self.connected(), "no link"
+        subprocess.run(["xdotool", "mousemove", "100", "100"])
         self.front()
         self.tell_game("1")
-        return wait(lambda: cursor() == (W - 1, H - 1), 10)
+        assert wait(lambda: cursor() == (W - 1, H - 1), 10), "cursor not parked: %s" % (cursor(),)
 
-    def close(self):
+    def receives(self, n, want):
+        """Asserts that the game's lines from index n on come to exactly want."""
+        assert wait(lambda: len(self.sent(n)) >= len(want), 5) and self.sent(n) == want, self.sent(n)
+
+    def __enter__(self):
+        return self
+
+    def __exit__(self, *exc):
         for p in (self.program, self.emulator, self.game):
             if p and p.poll() is None:
                 p.kill()
@@ -149,20 +158,16 @@ def test(fn):
 
 @test
 def job1_start_opens_the_window():
-    s = Session(bridge=None, game=False)
-    try:
+    with Session(bridge=None, game=False) as s:
         assert wait(lambda: subprocess.run(["xdotool", "search", "--name", "^PrismOPS PC$"],
                                            stdout=subprocess.DEVNULL).returncode == 0), "no window"
         time.sleep(2)
         assert s.program.poll() is None, "the program did not stay up"
-    finally:
-        s.close()
 
 
 @test
 def job2_discovery_no_emulator_bridge_off_game_not_open():
-    s = Session(bridge=None, game=False)
-    try:
+    with Session(bridge=None, game=False) as s:
         time.sleep(6)
         assert s.calls() == [], "ran the bridge tool with no emulator: %s" % s.calls()
         s.start_emulator("off")
@@ -172,81 +177,70 @@ def job2_discovery_no_emulator_bridge_off_game_not_open():
         s.start_emulator("device")
         assert wait(lambda: "-s 127.0.0.1:5555 forward tcp:27316 tcp:27315" in s.calls()), s.calls()
         assert s.program.poll() is None
-    finally:
-        s.close()
 
 
 @test
 def job3_connects_and_reconnects_after_the_link_drops():
-    s = Session()
-    try:
+    with Session() as s:
         assert s.connected(), "no link"
         s.tell_game("drop")
         assert wait(lambda: "# closed" in s.lines, 5)
         assert s.connected(), "did not connect again"
-    finally:
-        s.close()
-
-
-def session_capturing(args=()):
-    s = Session(args=args)
-    assert s.connected(), "no link"
-    subprocess.run(["xdotool", "mousemove", "100", "100"])
-    assert s.capture(), "cursor not parked: %s" % (cursor(),)
-    return s
 
 
 @test
 def job4_capture_follows_the_game_f8_and_left_alt():
-    s = session_capturing()
-    try:
+    with Session() as s:
+        s.capture()
+
+        def cursor_at(where, after):
+            assert wait(lambda: cursor() == where, 5), "%s: cursor at %s" % (after, cursor())
+
         centre, park = (400, 300), (W - 1, H - 1)
-        for on, off in ((["1"], ["0"]), (["key 0x77 down", "key 0x77 up"], ["key 0x77 down", "key 0x77 up"]),
-                        (["key 0xA4 up"], ["key 0xA4 down"])):
-            (s.events if off[0].startswith("key") else s.tell_game)(*off)
-            assert wait(lambda: cursor() == centre, 5), "not released by %s: %s" % (off, cursor())
-            (s.events if on[0].startswith("key") else s.tell_game)(*on)
-            assert wait(lambda: cursor() == park, 5), "not grabbed again after %s" % on
+        s.tell_game("0")
+        cursor_at(centre, "c 0")
+        s.tell_game("1")
+        cursor_at(park, "c 1")
+        s.events("key 0x77 down", "key 0x77 up")
+        cursor_at(centre, "F8")
+        s.events("key 0x77 down", "key 0x77 up")
+        cursor_at(park, "F8 again")
+        s.events("key 0xA4 down")
+        cursor_at(centre, "Left Alt down")
+        s.events("key 0xA4 up")
+        cursor_at(park, "Left Alt up")
         assert "key 0x77 down -> swallowed" in s.hooks(), "F8 passed on"
-    finally:
-        s.close()
 
 
 @test
 def job5_keys_relay_drop_repeats_and_log():
-    s = session_capturing(["--log"])
-    try:
+    with Session(args=["--log"]) as s:
+        s.capture()
         n = len(s.lines)
         s.events("key 0x57 down", "key 0x57 down", "key 0xAD down", "key 0x20 down", "key 0x57 up", "key 0xAD up",
                  "key 0x20 up")
         want = ["k W 1", "k Space 1", "k W 0", "k Space 0"]
-        assert wait(lambda: len(s.sent(n)) >= 4, 5) and s.sent(n) == want, s.sent(n)
+        s.receives(n, want)
         assert "key 0x57 down -> swallowed" in s.hooks(), "key passed on while capturing"
         s.out.seek(0)
         assert s.out.read().split("\n")[:4] == want, "--log did not echo"
-    finally:
-        s.close()
 
 
 @test
 def job6_buttons_and_wheel():
-    s = session_capturing()
-    try:
+    with Session() as s:
+        s.capture()
         n = len(s.lines)
         s.events(*["button %s %s" % (b, d) for b in ("left", "right", "middle", "x1", "x2") for d in ("down", "up")])
         s.events("wheel 1", "wheel -1")
         want = ["k Mouse%d %d" % (i, d) for i in range(5) for d in (1, 0)]
-        want += ["k WheelUp 1", "k WheelUp 0", "k WheelDown 1", "k WheelDown 0"]
-        assert wait(lambda: len(s.sent(n)) >= len(want), 5) and s.sent(n) == want, s.sent(n)
+        s.receives(n, want + ["k WheelUp 1", "k WheelUp 0", "k WheelDown 1", "k WheelDown 0"])
         # Without capture, with the emulator in front, the left button stays with the emulator.
         s.tell_game("0")
         assert wait(lambda: "x" in s.sent(n), 5)
         n = len(s.lines)
         s.events("button left down", "button left up", "button right down", "button right up", "wheel 1")
-        want = ["k Mouse1 1", "k Mouse1 0", "k WheelUp 1", "k WheelUp 0"]
-        assert wait(lambda: len(s.sent(n)) >= 4, 5) and s.sent(n) == want, s.sent(n)
-    finally:
-        s.close()
+        s.receives(n, ["k Mouse1 1", "k Mouse1 0", "k WheelUp 1", "k WheelUp 0"])
 
 
 def motion(s, n):
@@ -257,20 +251,18 @@ def motion(s, n):
 
 @test
 def job7_motion_is_summed():
-    s = session_capturing()
-    try:
+    with Session() as s:
+        s.capture()
         n = len(s.lines)
         s.events(*["move 3 1", "move 2 -1"] * 10)
         assert wait(lambda: motion(s, n)[:2] == (50, 0), 5), s.sent(n)
         assert motion(s, n)[2] < 20, "motion not summed: %s" % s.sent(n)
-    finally:
-        s.close()
 
 
 @test
 def job8_lets_go_on_release_and_on_close():
-    s = session_capturing()
-    try:
+    with Session() as s:
+        s.capture()
         n = len(s.lines)
         s.events("key 0x41 down", "button right down")
         assert wait(lambda: len(s.sent(n)) == 2, 5)
@@ -281,19 +273,15 @@ def job8_lets_go_on_release_and_on_close():
         close_window("PrismOPS PC")
         assert wait(lambda: s.program.poll() is not None, 10), "still running"
         assert wait(lambda: "# closed" in s.lines[n:], 5) and s.sent(n) == ["x"], s.lines[n:]
-    finally:
-        s.close()
 
 
 # --- the rules the jobs rest on ---
 
 @test
 def rule_handshake_must_start_with_c():
-    server = socket.create_server(("127.0.0.1", 27315))
-    server.settimeout(1)
-    s = Session(game=False)
     taken = []
-    try:
+    with socket.create_server(("127.0.0.1", 27315)) as server, Session(game=False):
+        server.settimeout(1)
         end = time.time() + 25
         while len(taken) < 2 and time.time() < end:
             try:
@@ -304,26 +292,19 @@ def rule_handshake_must_start_with_c():
             conn.settimeout(5)
             taken.append(conn.recv(16) == b"")        # the program hangs up
         assert taken == [True, True], "a wrong handshake was taken as a link: %s" % taken
-    finally:
-        s.close()
-        server.close()
 
 
 @test
 def rule_unauthorized_device_is_not_ready():
-    s = Session(bridge="unauthorized")
-    try:
+    with Session(bridge="unauthorized") as s:
         assert wait(lambda: s.calls().count("devices") >= 4), s.calls()
         assert "disconnect 127.0.0.1:5555" in s.calls(), "a listed device that is not ready was kept"
         assert not any("forward" in c for c in s.calls()) and "# connected" not in s.lines
-    finally:
-        s.close()
 
 
 @test
 def rule_motion_without_capture_is_not_sent():
-    s = Session()
-    try:
+    with Session() as s:
         assert s.connected()
         s.front()
         n = len(s.lines)
@@ -331,8 +312,6 @@ def rule_motion_without_capture_is_not_sent():
         assert wait(lambda: len(s.sent(n)) >= 2, 5)
         time.sleep(0.5)
         assert s.sent(n) == ["k A 1", "k A 0"], s.sent(n)
-    finally:
-        s.close()
 
 
 def main():
