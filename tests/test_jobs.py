@@ -308,10 +308,12 @@ def rule_motion_without_capture_is_not_sent():
         assert s.connected()
         s.front()
         n = len(s.lines)
-        s.events("move 5 5", "key 0x41 down", "key 0x41 up")
-        assert wait(lambda: len(s.sent(n)) >= 2, 5)
+        # A key let go with Left Alt held, or after focus moved, is still let go.
+        s.events("move 5 5", "key 0x41 down", "key 0xA4 down", "key 0x41 up", "key 0xA4 up", "key 0x53 down",
+                 "front 1 0 0 800 600", "key 0x53 up")
+        assert wait(lambda: len(s.sent(n)) >= 4, 5)
         time.sleep(0.5)
-        assert s.sent(n) == ["k A 1", "k A 0"], s.sent(n)
+        assert s.sent(n) == ["k A 1", "k A 0", "k S 1", "k S 0"], s.sent(n)
 
 
 def main():
